@@ -117,7 +117,7 @@ namespace pelvofen.dotNet.Tests
         }
 
         [Fact]
-        public void UntrustedServerCertificateIsRefused()
+        public async Task UntrustedServerCertificateIsRefused()
         {
             TcpListener backend = EchoBackend();
             var error = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -130,7 +130,7 @@ namespace pelvofen.dotNet.Tests
                     tunnel.Start("127.0.0.1", 0, "127.0.0.1", server.LocalPort, "localhost", false);
 
                     Assert.Equal("", ReadToEnd(tunnel.LocalPort));
-                    Assert.Contains("certificate", error.Task.WaitAsync(TimeSpan.FromSeconds(10)).Result);
+                    Assert.Contains("certificate", await error.Task.WaitAsync(TimeSpan.FromSeconds(10)));
                 }
             }
             finally { backend.Stop(); }
