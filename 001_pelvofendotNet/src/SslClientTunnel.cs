@@ -155,7 +155,13 @@ namespace pelvofen.dotNet
                     var client = await _listener.AcceptTcpClientAsync().ConfigureAwait(false);
                     _ = Task.Run(() => HandleClientAsync(client, token));
                 }
-                catch { break; }
+                catch (Exception ex)
+                {
+                    if (token.IsCancellationRequested)
+                        break;
+                    Error("Accept loop error: " + ex.Message);
+                    await Task.Delay(100).ConfigureAwait(false);
+                }
             }
         }
 
