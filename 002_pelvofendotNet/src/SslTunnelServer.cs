@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -133,8 +134,11 @@ namespace pelvofen.dotNet {
                     }
                     finally { sslStream.Dispose(); }
                 }
-                catch (Exception) {
+                catch (IOException) {
                     // Silent fail for client abort
+                }
+                catch (Exception ex) {
+                    Error(ex.Message);
                 }
             }
         }
