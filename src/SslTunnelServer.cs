@@ -76,7 +76,7 @@ namespace pelvofen.dotNet {
                     Task<TcpClient> acceptTask = _listener.AcceptTcpClientAsync();
                     // AcceptTcpClientAsync takes no token, so racing it against an infinite delay
                     // bound to the token lets cancellation end the wait.
-                    var completed = await Task.WhenAny(acceptTask, Task.Delay(-1, token));
+                    var completed = await Task.WhenAny(acceptTask, Task.Delay(Timeout.Infinite, token));
                     if (completed == acceptTask) {
                         var client = await acceptTask;
                         _ = Task.Run(() => HandleClientAsync(client, token));
