@@ -184,11 +184,10 @@ namespace pelvofen.dotNet
                     {
                         await remoteClient.ConnectAsync(_remoteHost, _remotePort).ConfigureAwait(false);
                         
-                        RemoteCertificateValidationCallback certCallback = ValidateServerCertificate;
                         using (SslStream sslStream = new SslStream(
                             remoteClient.GetStream(), 
                             leaveInnerStreamOpen: false, 
-                            userCertificateValidationCallback: certCallback))
+                            userCertificateValidationCallback: ValidateServerCertificate))
                         {
                             // Build client certificates collection if client certificate is loaded
                             X509CertificateCollection clientCertificates = null;
