@@ -93,8 +93,8 @@ namespace pelvofen.dotNet {
             }
         }
 
-        async Task HandleClientAsync(TcpClient client, CancellationToken token) {
-            using (TcpClient tcpIn = client) {
+        async Task HandleClientAsync(TcpClient tcpIn, CancellationToken token) {
+            using (tcpIn) {
                 try {
                     SslStream sslStream = new SslStream(tcpIn.GetStream(), false);
                     try {
